@@ -2,7 +2,6 @@ using System.Configuration;
 using System;
 using System.IO;
 using AlneDex.Database.Community.Migration.Companies.Loading;
-using AlneDex.Entities.Community.Common.Model.User;
 
 namespace AlneDex.Database.Community.Migration.Users.Extract
 {
@@ -48,15 +47,15 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
 
         private static void CheckFiles()
         {
-            if (!File.Exists(@"Resources\queryGetUsers.txt"))
+            if (!File.Exists(@"Resources/queryGetUsers.txt"))
             {
                 throw new Exception(string.Format("File 'queryGetUsers.txt' does not exist in the Resources folder"));
             }
-            if (!File.Exists(@"Resources\queryGetMemberships.txt"))
+            if (!File.Exists(@"Resources/queryGetMemberships.txt"))
             {
                 throw new Exception(string.Format("File 'queryGetMemberships.txt' does not exist in the Resources folder"));
             }
-            if (!File.Exists(@"Resources\queryGetRoles.txt"))
+            if (!File.Exists(@"Resources/queryGetRoles.txt"))
             {
                 throw new Exception(string.Format("File 'queryGetRoles.txt' does not exist in the Resources folder"));
             }
@@ -107,7 +106,7 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
                 Directory.CreateDirectory(path);
             }
 
-            string filePath = string.Format("{0}\\{1}.txt", path, fileName);
+            string filePath = string.Format("{0}/{1}.txt", path, fileName);
 
             if (!File.Exists(filePath))
             {

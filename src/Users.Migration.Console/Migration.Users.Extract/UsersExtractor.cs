@@ -49,7 +49,7 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
 			logOutput.Write("Extracting Users to file... ");
 
 			UsersToMigration userList = UsersExtractor.GetUserData(logOutput);
-			using (Stream xmlStream = File.Create(string.Format(@"{0}\{1}", ConfigurationManager.AppSettings["UsersDirectory"], "Users")))
+			using (Stream xmlStream = File.Create(string.Format(@"{0}/{1}", ConfigurationManager.AppSettings["UsersDirectory"], "Users")))
 				userList.SerializeToXml(xmlStream);
 
 			logOutput.WriteLine(string.Format("- Finished ({0})", DateTime.Now.Subtract(dtTimeInitial)));
@@ -60,7 +60,7 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
 
             UsersToMigration usersMembership = UsersExtractor.GetUsersMembemship(logOutput);
 
-            using (Stream xmlStreamM = System.IO.File.Create(String.Format(@"{0}\{1}", ConfigurationManager.AppSettings["UsersMembershipsDirectory"], "UsersMembership")))
+            using (Stream xmlStreamM = System.IO.File.Create(String.Format(@"{0}/{1}", ConfigurationManager.AppSettings["UsersMembershipsDirectory"], "UsersMembership")))
             {
                 usersMembership.SerializeToXml(xmlStreamM);
             }
@@ -368,7 +368,7 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
 
         private static string ReadQuery(string fileName)
         {
-            string path = "Resources\\" + fileName;
+            string path = "Resources/" + fileName;
             string architectureAuction = "";
             using (StreamReader sr = File.OpenText(path))
             {

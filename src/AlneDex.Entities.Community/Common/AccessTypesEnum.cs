@@ -1,0 +1,8 @@
+namespace AlneDex.Entities.Community.Common
+{
+    public enum AccessTypesEnum
+    {
+        Internal,
+        DigitalCertificate
+    }
+}

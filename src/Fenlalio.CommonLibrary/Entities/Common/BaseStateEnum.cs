@@ -1,0 +1,7 @@
+namespace Fenlalio.CommonLibrary.Entities.Common
+{
+    public enum BaseStateEnum
+    {
+        Active
+    }
+}
