@@ -66,6 +66,17 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
             }
 
             logOutput.WriteLine(string.Format("- Finished ({0})", DateTime.Now.Subtract(dtTimeInitial)));
+
+
+            dtTimeInitial = DateTime.Now;
+            logOutput.Write("Extracting Users Roles to file... ");
+
+            using (Stream xmlStreamR = System.IO.File.Create(String.Format(@"{0}/{1}", ConfigurationManager.AppSettings["UsersRolesDirectory"], "UsersRoles")))
+            {
+                UsersExtractor.GetUsersRoles(logOutput, xmlStreamR);
+            }
+
+            logOutput.WriteLine(string.Format("- Finished ({0})", DateTime.Now.Subtract(dtTimeInitial)));
 		}
 
 		private static UsersToMigration GetUserData(TextWriter logOutput)
