@@ -1,3 +1,4 @@
+-- Sample data for the SQL Server stand-in (stubs/SqlServer): the legacy ecdbqual tables the Resources queries read, in SQLite.
 CREATE TABLE tblUsers (
     gidUserGUID TEXT PRIMARY KEY,
     strUser TEXT,
