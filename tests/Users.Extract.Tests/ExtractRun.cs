@@ -22,7 +22,7 @@ namespace Users.Extract.Tests
 
         public string Folder { get; } = Directory.CreateTempSubdirectory("users-extract-").FullName;
 
-        public ExtractRun(IDictionary<string, string> settings = null)
+        public ExtractRun(IDictionary<string, string> settings = null, string connectionString = "Server=localhost,{0};Database=ecdbqual;UID=sa;PWD=test;Connection Timeout=30")
         {
             foreach (string file in Directory.GetFiles(ProgramFolder, "*", SearchOption.AllDirectories))
             {
@@ -39,7 +39,7 @@ namespace Users.Extract.Tests
             string configPath = Path.Combine(Folder, ProgramName + ".config");
             XDocument config = XDocument.Load(configPath);
             config.Descendants("add").Single(add => (string)add.Attribute("name") == "ecdbqual")
-                .SetAttributeValue("connectionString", string.Format("Server=localhost,{0};Database=ecdbqual;UID=sa;PWD=test;Connection Timeout=30", port));
+                .SetAttributeValue("connectionString", string.Format(connectionString, port));
             foreach (KeyValuePair<string, string> setting in settings ?? new Dictionary<string, string>())
             {
                 config.Descendants("add").Single(add => (string)add.Attribute("key") == setting.Key).SetAttributeValue("value", setting.Value);

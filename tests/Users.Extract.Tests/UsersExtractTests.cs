@@ -71,6 +71,12 @@ INSERT INTO tblUserRoles VALUES ('U1', 'C1', 1, 10), ('U1', 'C2', 3, 20);";
             Assert.Equal(new[] { "U1: C1 1 10, C2 3 20", "U2: " },
                 Read<UsersToMigration>(run, "UsersExtract/UsersRoles/UsersRoles").UserList
                     .Select(user => user.OldId + ": " + string.Join(", ", user.ListToMigration.Select(list => list.EntRegGUID + " " + list.RoleId + " " + list.ProductId))));
+
+            // past 100000 records the roles are still one document
+            var many = new ExtractRun();
+            many.Run(Script + @"
+INSERT INTO tblUserRoles WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 100000) SELECT 'U2', 'C1', i, 10 FROM n;");
+            Assert.Equal(100002, Read<UsersToMigration>(many, "UsersExtract/UsersRoles/UsersRoles").UserList.Sum(user => user.ListToMigration.Count));
         }
 
         [Fact]
@@ -83,8 +89,8 @@ INSERT INTO tblUserRoles VALUES ('U1', 'C1', 1, 10), ('U1', 'C2', 3, 20);";
                 ["LoadDefaultValues"] = "true",
                 ["DefaultEmail"] = "migration@example.com",
                 ["DefaultContactNumber"] = "999",
-            });
-            run.Run(Script);
+            }, "Data Source=localhost,{0};Initial Catalog=ecdbqual;User ID=sa;Password=test");
+            Assert.Contains("Testing Database Connection - Successfull", run.Run(Script));
 
             User user = Read<UsersToMigration>(run, Users).UserList[0];
             Assert.Equal(Hash("mgarcia#2026"), user.UsersAccess[0].Password);

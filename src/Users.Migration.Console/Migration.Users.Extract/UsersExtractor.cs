@@ -26,13 +26,10 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
 
         private static void DataAccessBase(TextWriter logOutput)
         {
-            var connectionString = ConfigurationManager.ConnectionStrings["ecdbqual"].ConnectionString.ToLower().Replace(" ", "");
-            var connectionTimeoutIndex = connectionString.IndexOf("connectiontimeout=");
-            var startRemoveIndex = connectionString.LastIndexOf(";", connectionTimeoutIndex);
-            var removeLength = startRemoveIndex > 0 && startRemoveIndex > connectionTimeoutIndex ? startRemoveIndex - connectionTimeoutIndex : ConfigurationManager.ConnectionStrings["ecdbqual"].ConnectionString.Length - connectionTimeoutIndex;
-            var connectionStringToRemove = ConfigurationManager.ConnectionStrings["ecdbqual"].ConnectionString.Substring(connectionTimeoutIndex, removeLength);
+            var connectionString = new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["ecdbqual"].ConnectionString);
+            connectionString.Remove("Connection Timeout");
 
-            qualConnection.ConnectionString = ConfigurationManager.ConnectionStrings["ecdbqual"].ConnectionString.Replace(connectionStringToRemove, "");
+            qualConnection.ConnectionString = connectionString.ConnectionString;
 
             logOutput.Write("Testing Database Connection");
             qualConnection.Open();
@@ -333,6 +330,11 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
             User user = new User();
             int reccount = 0;
 
+            XmlWriter xmlWriter = XmlWriter.Create(xmlStream, new XmlWriterSettings() { Indent = true });
+            XmlSerializer userSerializer = new XmlSerializer(typeof(User));
+            xmlWriter.WriteStartElement("UsersToMigration");
+            xmlWriter.WriteStartElement("UserList");
+
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 if (string.IsNullOrEmpty(user.OldId) || !user.OldId.Equals(Convert.ToString(dt.Rows[i]["gidUserGUID"])))
@@ -360,7 +362,7 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
 
                 if (reccount % 100000 == 0)
                 {
-                    allUsers.SerializeToXml(xmlStream);
+                    allUsers.UserList.ForEach(chunkUser => userSerializer.Serialize(xmlWriter, chunkUser));
                     allUsers = new UsersToMigration()
                     {
                         UserList = new EntityList<User>()
@@ -369,7 +371,9 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
                     xmlStream.Flush();
                 }
             }
-            allUsers.SerializeToXml(xmlStream);
+            allUsers.UserList.ForEach(chunkUser => userSerializer.Serialize(xmlWriter, chunkUser));
+            xmlWriter.WriteEndDocument();
+            xmlWriter.Flush();
 
 			logOutput.Write(String.Format("({0} Roles Extracted) ", reccount));
 		
