@@ -55,7 +55,7 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
             dtTimeInitial = DateTime.Now;
 			logOutput.Write("Extracting Users Memberships to file... ");
 
-            UsersToMigration usersMembership = UsersExtractor.GetUsersMembemship(logOutput);
+            UsersToMigration usersMembership = UsersExtractor.GetUsersMembership(logOutput);
 
             using (Stream xmlStreamM = System.IO.File.Create(String.Format(@"{0}/{1}", ConfigurationManager.AppSettings["UsersMembershipsDirectory"], "UsersMembership")))
             {
@@ -99,7 +99,7 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
             EntityList<BusinessCertificate> listCert = new EntityList<BusinessCertificate>();
             User user = null;
             UserAccess userAccess = null;
-            string standatdTimeZone = "GMT Standard Time";
+            string standardTimeZone = "GMT Standard Time";
             string standardSpain = "Romance Standard Time";
 
             for (int i=0; i<dt.Rows.Count; i++)
@@ -115,8 +115,8 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
                     user.OldId = Convert.ToString(dt.Rows[i]["gidUserGUID"]);
                     user.DefaultMarketplaceConfiguration = ConfigurationManager.AppSettings["DefaultMarketplaceConfiguration"];
                     user.UsersAccess = new EntityList<UserAccess>();
-                    user.CultureCode = paseCountryToCulture(Convert.ToString(dt.Rows[i]["countryStr"]));
-                    user.LanguageCode = paseCountryToCulture(Convert.ToString(dt.Rows[i]["countryStr"]));
+                    user.CultureCode = ParseCountryToCulture(Convert.ToString(dt.Rows[i]["countryStr"]));
+                    user.LanguageCode = ParseCountryToCulture(Convert.ToString(dt.Rows[i]["countryStr"]));
                     if (Convert.ToString(dt.Rows[i]["CAT"]).Length > 0)
                     {
                         user.CAT = Convert.ToString(dt.Rows[i]["CAT"]);
@@ -124,7 +124,7 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
                     user.CountryCode = Convert.ToString(dt.Rows[i]["countryStr"]).Length > 0 ? Convert.ToString(dt.Rows[i]["countryStr"]) : "PT";
                     user.CountryVersion = "2";
                     user.CountryNorm = "ISO 3166";
-                    user.TimeZoneRefDataCode = Convert.ToString(dt.Rows[i]["countryStr"]).Length > 0 && Convert.ToString(dt.Rows[i]["countryStr"]) == "ES" ? standardSpain : standatdTimeZone;
+                    user.TimeZoneRefDataCode = Convert.ToString(dt.Rows[i]["countryStr"]).Length > 0 && Convert.ToString(dt.Rows[i]["countryStr"]) == "ES" ? standardSpain : standardTimeZone;
 
                     // user access
                     userAccess = new UserAccess();
@@ -149,10 +149,10 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
                         userAccess.ActivationState = BaseStateEnum.Active;
                         userAccess.AccessType = AccessTypesEnum.DigitalCertificate;
 
-                        byte[] pwData = (byte[])dt.Rows[i]["vbiDigitalCertificateObject"];
-                        if (pwData.Length > 0)
+                        byte[] certificateData = (byte[])dt.Rows[i]["vbiDigitalCertificateObject"];
+                        if (certificateData.Length > 0)
                         {
-                            userAccess.Certificate = new BusinessCertificate { Id = i, BinaryData = pwData };
+                            userAccess.Certificate = new BusinessCertificate { Id = i, BinaryData = certificateData };
                             listCert.Add(userAccess.Certificate);
                         }
 
@@ -228,10 +228,10 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
                         userAccess.ActivationState = BaseStateEnum.Active;
                         userAccess.AccessType = AccessTypesEnum.DigitalCertificate;
 
-                        byte[] pwData = (byte[])dt.Rows[i]["vbiDigitalCertificateObject"];
-                        if (pwData.Length > 0)
+                        byte[] certificateData = (byte[])dt.Rows[i]["vbiDigitalCertificateObject"];
+                        if (certificateData.Length > 0)
                         {
-                            userAccess.Certificate = new BusinessCertificate { Id = i, BinaryData = pwData };
+                            userAccess.Certificate = new BusinessCertificate { Id = i, BinaryData = certificateData };
                             listCert.Add(userAccess.Certificate);
                         }
 
@@ -258,7 +258,7 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
             return allUsers;
 		}
 
-		private static UsersToMigration GetUsersMembemship(TextWriter logOutput)
+		private static UsersToMigration GetUsersMembership(TextWriter logOutput)
 		{
 			qualConnection.Open();
             
@@ -384,20 +384,20 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
         private static string ReadQuery(string fileName)
         {
             string path = "Resources/" + fileName;
-            string architectureAuction = "";
+            string query = "";
             using (StreamReader sr = File.OpenText(path))
             {
                 string s = String.Empty;
                 while ((s = sr.ReadLine()) != null)
                 {
-                    architectureAuction += String.Format("{0} ", s);
+                    query += String.Format("{0} ", s);
                 }
             }
 
-            return architectureAuction;
+            return query;
         }
 
-        private static string paseCountryToCulture(string countryStr)
+        private static string ParseCountryToCulture(string countryStr)
         {
             if (string.IsNullOrWhiteSpace(countryStr))
             {
