@@ -86,8 +86,6 @@ namespace AlneDex.Database.Community.Migration.Users.Extract
 
             DataTable dt = new DataTable();
 
-            query = qualConnection.CreateCommand();
-
             query.CommandText = UsersExtractor.ReadQuery("queryGetUsers.txt");
 
             SqlDataAdapter adapter = new SqlDataAdapter(query);
